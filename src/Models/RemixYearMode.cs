@@ -1,0 +1,11 @@
+/*
+ * Defines three remix year modes, including original decade only.
+ */
+namespace DJMusicTagger.App.Models;
+
+public enum RemixYearMode
+{
+    RemixYear,
+    OriginalYear,
+    OriginalDecadeOnly
+}
