@@ -78,7 +78,7 @@ public partial class App : Application
 
         if (!Settings.HasAcceptedDisclaimer)
         {
-            var disclaimer = new DisclaimerWindow(showMigrationNote: false);
+            var disclaimer = new DisclaimerWindow(viewOnly: false);
             // ShowDialog blocks until the disclaimer closes, and Accepted then decides whether
             // startup goes on.
             disclaimer.ShowDialog();

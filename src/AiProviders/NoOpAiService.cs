@@ -15,4 +15,7 @@ public sealed class NoOpAiService : IAiService
 
     public Task<string?> LookupGenreAsync(string? title, string? artist, string? album, string filename) =>
         Task.FromResult<string?>(null);
+
+    public Task<IReadOnlyList<string>> FetchModelsAsync() =>
+        Task.FromResult<IReadOnlyList<string>>(Array.Empty<string>());
 }

@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Runtime.CompilerServices;
+using DJMusicTagger.App.Utilities;
 
 namespace DJMusicTagger.App.Models;
 

@@ -109,22 +109,22 @@ public sealed class FileScannerService
             }
             catch { }
 
-            // OriginalTitle and OriginalArtist keep the reader's values, which come after its
+            // tagTitle and tagArtist keep the reader's values, which come after its
             // track-number repair but before the file-name fallback.
             return new MusicFile(
-                Url: path,
-                Title: title,
-                Artist: artist,
-                Album: td.Album,
-                Year: td.Year,
-                Genre: td.Genre,
-                Duration: td.Duration,
-                Format: format,
-                WasAutoFixed: td.WasAutoFixed,
-                OriginalTitle: td.Title,
-                OriginalArtist: td.Artist,
-                DateAdded: created,
-                DateModified: modified);
+                url: path,
+                title: title,
+                artist: artist,
+                album: td.Album,
+                year: td.Year,
+                genre: td.Genre,
+                duration: td.Duration,
+                format: format,
+                wasAutoFixed: td.WasAutoFixed,
+                tagTitle: td.Title,
+                tagArtist: td.Artist,
+                addedDate: created,
+                modifiedDate: modified);
         }
         catch { return null; }
     }

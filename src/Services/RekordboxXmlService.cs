@@ -12,6 +12,7 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using DJMusicTagger.App.Models;
+using DJMusicTagger.App.TagIO;
 using DJMusicTagger.App.Utilities;
 
 namespace DJMusicTagger.App.Services;
@@ -74,8 +75,8 @@ public sealed class RekordboxXmlService
 
             // Duration wird aus der XML nicht übernommen → 0.
             var mf = new MusicFile(resolved, name, artist, album, existYear, genre,
-                                   0.0, AudioFormatExtensions.FromPath(resolved),
-                                   isSelected: false);
+                                   0.0, AudioFormatExtensions.FromPath(resolved));
+            mf.IsSelected = false;
             // Two tracks resolving to the same path both land in files, but the dictionaries keep
             // only the later element and TrackID; Write later finds elements by exact,
             // case-sensitive string match on this path.

@@ -78,6 +78,46 @@ public sealed class YearLookupService
     private const int ArtistlessConflictYears = 3;
 
     /// <summary>
+    /// Looks up one file: the cascade, then without an artist the cross-check, then for a remix
+    /// title the original's year according to RemixYearMode. A null Year means nothing was found;
+    /// the Suggestions then hold the conflicting candidates.
+    /// </summary>
+    public async Task<LookupResult> LookupYearAsync(MusicFile file, AppSettings settings)
+    {
+        var ai = MakeAiService(settings);
+        var ctx = new LookupContext
+        {
+            File = file,
+            Settings = settings,
+            Ai = ai,
+            AiAvailable = await ai.IsAvailableAsync(),
+            Artist = file.Artist.Trim(),
+            Album = file.Album.Trim(),
+        };
+        var title = file.Title.Trim();
+
+        var core = await LookupYearCoreAsync(title, ctx);
+        if (ctx.Artist.Length == 0 && core.Year is not null && core.Source != "tag")
+            core = await CrossCheckWithoutArtistAsync(title, core, ctx);
+
+        var year = core.Year;
+        int? originalYear = null;
+        if (year is { } found && settings.RemixYearMode != RemixYearMode.RemixYear
+            && TitleCleaner.RemixBaseTitle(title) is { } baseTitle)
+        {
+            var originals = await LookupOriginalYearsAsync(baseTitle, ctx.Artist, ctx.Album, settings, ctx.FileName);
+            if (originals.Count > 0 && originals.Min(o => o.Year) is var original && original < found)
+            {
+                DebugLogger.Shared.Log($"REMIX: Original {original} statt {found} ({settings.RemixYearMode}) | {ctx.FileName}", DebugLogger.Level.Api);
+                if (settings.RemixYearMode == RemixYearMode.OriginalYear) year = original;
+                else originalYear = original;
+            }
+        }
+
+        return new LookupResult(year, originalYear, core.Genre, core.Source ?? "", ctx.Suggestions);
+    }
+
+    /// <summary>
     /// Walks the cascade and returns at the first confirmed year; the Source string names the step
     /// that produced it ("tag", "mashup", "musicbrainz", "spotify", "wikidata", "ai"), and a null
     /// Source goes with a null year.

@@ -644,7 +644,8 @@ public sealed class Id3v2Handler
         if (extraFrames is { Length: > 0 }) frames.Write(extraFrames);
 
         // Nur die Frames werden uebernommen, die NICHT von diesem Write selbst neu geschrieben werden.
-        var newFrameIds = new HashSet<string> { "TCON", "TYER", "TDRC" };
+        var newFrameIds = new HashSet<string> { "TCON" };
+        if (year   is not null) { newFrameIds.Add("TYER"); newFrameIds.Add("TDRC"); }
         if (title  is not null) newFrameIds.Add("TIT2");
         if (artist is not null) newFrameIds.Add("TPE1");
 

@@ -76,6 +76,23 @@ public partial class YearEditWindow : Window
         UpdatePreview();
     }
 
+    /// <summary>
+    /// Shows the file's tags; a given year is entered in year mode, so the preview starts from it.
+    /// </summary>
+    public YearEditWindow(MusicFile file, int? initialYear)
+    {
+        InitializeComponent();
+        _file = file;
+        HeaderFileText.Text = file.FileName;
+        TitleFieldValue.Text = file.Title;
+        ArtistFieldValue.Text = file.Artist;
+        AlbumFieldValue.Text = file.Album;
+        GenreFieldValue.Text = file.Genre;
+        YearTagFieldValue.Text = file.Year?.ToString() ?? "–";
+        YearTextBox.Text = initialYear?.ToString() ?? "";
+        UpdatePreview();
+    }
+
     // MARK: - Preview
 
     private void YearTextBox_TextChanged(object sender, TextChangedEventArgs e) => UpdatePreview();
@@ -165,6 +182,13 @@ public partial class YearEditWindow : Window
         Confirmed = false;
         // Setting DialogResult closes the window, and ShowDialog returns false.
         DialogResult = false;
+    }
+
+    private void SaveButton_Click(object sender, RoutedEventArgs e)
+    {
+        SelectedYear = IsYearMode ? ParsedYear : RepresentativeYear(SelectedDecadeLabel ?? "");
+        Confirmed = true;
+        DialogResult = true;
     }
 
     private void CancelButton_Click(object sender, RoutedEventArgs e)

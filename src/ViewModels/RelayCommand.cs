@@ -1,0 +1,27 @@
+/*
+ * ICommand that runs a delegate, with an optional canExecute predicate. The view model calls
+ * RaiseCanExecuteChanged whenever the state the predicate reads has changed.
+ */
+using System.Windows.Input;
+
+namespace DJMusicTagger.App.ViewModels;
+
+public sealed class RelayCommand : ICommand
+{
+    private readonly Action _execute;
+    private readonly Func<bool>? _canExecute;
+
+    public RelayCommand(Action execute, Func<bool>? canExecute = null)
+    {
+        _execute = execute;
+        _canExecute = canExecute;
+    }
+
+    public event EventHandler? CanExecuteChanged;
+
+    public bool CanExecute(object? parameter) => _canExecute?.Invoke() ?? true;
+
+    public void Execute(object? parameter) => _execute();
+
+    public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+}

@@ -1,0 +1,188 @@
+/*
+ * Tests of the online lookups and the update check against the web stand-in
+ * (stubs/webstand/webstand.py), which plays MusicBrainz, Spotify, OpenAI and the update manifest
+ * from the dozen tracks in stubs/webstand/catalog.json. The fixture starts it once for the class
+ * as an HTTPS proxy and points this process's HTTP clients and certificate trust at it, so the
+ * services run unchanged against their real URLs.
+ */
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Runtime.InteropServices;
+using DJMusicTagger.App.AiProviders;
+using DJMusicTagger.App.Models;
+using DJMusicTagger.App.Services;
+using DJMusicTagger.App.Utilities;
+using Xunit;
+
+namespace DJMusicTagger.Tests;
+
+/// <summary>
+/// Runs the web stand-in for the tests of one class, routes HTTPS through it and stops it by its
+/// process id afterwards.
+/// </summary>
+public sealed class WebStand : IDisposable
+{
+    private readonly Process _process;
+
+    /// <summary>The stand-in's request log (one line per request, from its stderr).</summary>
+    public ConcurrentQueue<string> Log { get; } = new();
+
+    /// <summary>The manifest the stand-in serves as downloads.example/.../version-windows.json.</summary>
+    public string VersionFile { get; } = Path.Combine(TestEnvironment.DataDirectory, "version-windows.json");
+
+    [DllImport("libc", CharSet = CharSet.Ansi)]
+    private static extern int setenv(string name, string value, int overwrite);
+
+    public WebStand()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(root.FullName, "stubs")))
+            root = root.Parent ?? throw new DirectoryNotFoundException("no stubs/ above " + AppContext.BaseDirectory);
+        var dir = Path.Combine(root.FullName, "stubs", "webstand");
+
+        var start = new ProcessStartInfo("python3")
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+        };
+        start.ArgumentList.Add(Path.Combine(dir, "webstand.py"));
+        start.ArgumentList.Add("0");
+        start.ArgumentList.Add(VersionFile);
+        _process = Process.Start(start)!;
+        _process.ErrorDataReceived += (_, e) => { if (e.Data is not null) Log.Enqueue(e.Data); };
+        _process.BeginErrorReadLine();
+        var port = int.Parse(_process.StandardOutput.ReadLine()?.Trim()
+            ?? throw new InvalidOperationException("the web stand-in printed no port"));
+
+        // The default proxy is set directly instead of through HTTPS_PROXY, because .NET reads that
+        // variable only once, and another test class may already have sent a request. Loopback
+        // addresses (the licence stand-in, local AI servers) still go direct.
+        HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{port}") { BypassProxyOnLocal = true };
+        // OpenSSL reads SSL_CERT_FILE from the native environment, which
+        // Environment.SetEnvironmentVariable does not change on Linux. It must be set before this
+        // process checks its first certificate.
+        if (OperatingSystem.IsLinux())
+            setenv("SSL_CERT_FILE", Path.Combine(dir, "cert.pem"), 1);
+    }
+
+    /// <summary>Writes the manifest with the running assembly's version plus the given steps.</summary>
+    public void ServeVersion(int minorStep, int buildStep)
+    {
+        var v = typeof(UpdateCheckService).Assembly.GetName().Version!;
+        File.WriteAllText(VersionFile, $$"""
+            { "version": "{{v.Major}}.{{v.Minor + minorStep}}.{{v.Build}}", "build": {{Math.Max(0, v.Revision) + buildStep}},
+              "release_notes_de": "Neu", "release_notes_en": "New" }
+            """);
+    }
+
+    public void Dispose()
+    {
+        _process.Kill(entireProcessTree: true);
+        _process.WaitForExit();
+        _process.Dispose();
+    }
+}
+
+public sealed class WebStandTests : IClassFixture<WebStand>
+{
+    private readonly WebStand _stand;
+
+    public WebStandTests(WebStand stand) => _stand = stand;
+
+    /// <summary>MusicBrainz on, Spotify off; OpenAI without a key, so no AI provider is asked.</summary>
+    private static AppSettings Settings() => new()
+    {
+        UseMusicBrainz = true,
+        UseSpotify = false,
+        SelectedProvider = AiProvider.OpenAi,
+        ApiKey = "",
+    };
+
+    private static MusicFile Track(string title, string artist, string album) =>
+        new(Path.Combine(TestEnvironment.DataDirectory, $"{artist} - {title}.mp3"), title, artist, album,
+            null, "House", 240, AudioFormat.Mp3);
+
+    [Fact]
+    public async Task MusicBrainzGivesCatalogFilesTheirOriginalYearAndAnUnknownTrackEndsNotFound()
+    {
+        var service = new YearLookupService();
+
+        // Blue Monday's album is a 1987 compilation; the earliest date, 1983, wins.
+        var blueMonday = await service.LookupYearAsync(Track("Blue Monday", "New Order", "Substance"), Settings());
+        var children = await service.LookupYearAsync(Track("Children", "Robert Miles", "Dreamland"), Settings());
+        var unknown = await service.LookupYearAsync(Track("Quiet Lanterns", "Nobody Known", "Nowhere"), Settings());
+
+        Assert.Equal((1983, "musicbrainz"), (blueMonday.Year, blueMonday.Source));
+        Assert.Equal((1995, "musicbrainz"), (children.Year, children.Source));
+        Assert.Null(unknown.Year);
+    }
+
+    [Fact]
+    public async Task ATrackMusicBrainzMissesIsFoundThroughSpotifyOnlyWithCredentials()
+    {
+        var file = Track("Neon Harbour", "Kai Lindqvist", "Harbour Lights");
+        var settings = Settings();
+        settings.UseSpotify = true;
+
+        var logged = _stand.Log.Count;
+        var withoutCredentials = await new YearLookupService().LookupYearAsync(file, settings);
+        Assert.Null(withoutCredentials.Year);
+        Assert.DoesNotContain(_stand.Log.Skip(logged), line => line.Contains("spotify.com"));
+
+        settings.SpotifyClientId = "client-id";
+        settings.SpotifyClientSecret = "client-secret";
+        var withCredentials = await new YearLookupService().LookupYearAsync(file, settings);
+        Assert.Equal((2019, "spotify"), (withCredentials.Year, withCredentials.Source));
+    }
+
+    [Theory]
+    [InlineData(1, 0, UpdateCheckResultKind.UpdateAvailable)]
+    [InlineData(0, 1, UpdateCheckResultKind.UpdateAvailable)]
+    [InlineData(0, 0, UpdateCheckResultKind.UpToDate)]
+    public async Task TheUpdateCheckComparesVersionThenBuild(int minorStep, int buildStep, UpdateCheckResultKind expected)
+    {
+        _stand.ServeVersion(minorStep, buildStep);
+
+        var result = await new UpdateCheckService().CheckForUpdatesAsync();
+
+        Assert.Equal(expected, result.Kind);
+        if (expected == UpdateCheckResultKind.UpdateAvailable)
+            Assert.Equal("New", result.Notes);
+    }
+
+    [Fact]
+    public async Task AMissingManifestIsANetworkErrorWithTheStatus()
+    {
+        File.Delete(_stand.VersionFile);
+
+        var result = await new UpdateCheckService().CheckForUpdatesAsync();
+
+        Assert.Equal(UpdateCheckResultKind.NetworkError, result.Kind);
+        Assert.Equal("HTTP 404", result.Message);
+    }
+
+    [Fact]
+    public async Task OpenAiAnswersTheCatalogYearAndGenreAndListsOnlyChatModels()
+    {
+        var settings = new AppSettings { SelectedProvider = AiProvider.OpenAi, ApiKey = "sk-test" };
+        IAiService ai = new YearLookupService().MakeAiService(settings);
+
+        Assert.Equal(1995, await ai.LookupYearAsync("Children", "Robert Miles", "Dreamland", "Robert Miles - Children.mp3"));
+        Assert.Equal("Dream Trance", await ai.LookupGenreAsync("Children", "Robert Miles", "Dreamland", "Robert Miles - Children.mp3"));
+        Assert.Null(await ai.LookupYearAsync("Quiet Lanterns", "Nobody Known", null, "Nobody Known - Quiet Lanterns.mp3"));
+        Assert.Equal(new[] { "gpt-4o", "gpt-4o-mini", "o1-mini", "o3-mini" }, await ai.FetchModelsAsync());
+    }
+
+    [Fact]
+    public async Task OpenAiWithoutAKeyFailsBeforeAnyRequest()
+    {
+        IAiService ai = new OpenAiService(new AppSettings { SelectedProvider = AiProvider.OpenAi, ApiKey = "  " });
+        var logged = _stand.Log.Count;
+
+        await Assert.ThrowsAsync<AiException>(() => ai.LookupYearAsync("Children", "Robert Miles", null, "x.mp3"));
+        Assert.Empty(await ai.FetchModelsAsync());
+        Assert.DoesNotContain(_stand.Log.Skip(logged), line => line.Contains("openai.com"));
+    }
+}
