@@ -1,8 +1,8 @@
 /*
  * Tests of the online lookups and the update check against the web stand-in
- * (stubs/webstand/webstand.py), which plays MusicBrainz, Spotify, OpenAI and the update manifest
- * from the dozen tracks in stubs/webstand/catalog.json. The fixture starts it once for the class
- * as an HTTPS proxy and points this process's HTTP clients and certificate trust at it, so the
+ * (stubs/webstand/webstand.py), which plays MusicBrainz, Spotify, OpenAI, Claude, Wikidata,
+ * Discogs, Last.fm and the update manifest from the dozen tracks in stubs/webstand/catalog.json.
+ * The fixture starts it once for the class as an HTTPS proxy and points this process's HTTP clients and certificate trust at it, so the
  * services run unchanged against their real URLs.
  */
 using System.Collections.Concurrent;
@@ -67,12 +67,12 @@ public sealed class WebStand : IDisposable
             setenv("SSL_CERT_FILE", Path.Combine(dir, "cert.pem"), 1);
     }
 
-    /// <summary>Writes the manifest with the running assembly's version plus the given steps.</summary>
-    public void ServeVersion(int minorStep, int buildStep)
+    /// <summary>Writes the manifest with the running assembly's version and build.</summary>
+    public void ServeRunningVersion()
     {
         var v = typeof(UpdateCheckService).Assembly.GetName().Version!;
         File.WriteAllText(VersionFile, $$"""
-            { "version": "{{v.Major}}.{{v.Minor + minorStep}}.{{v.Build}}", "build": {{Math.Max(0, v.Revision) + buildStep}},
+            { "version": "{{v.Major}}.{{v.Minor}}.{{v.Build}}", "build": {{Math.Max(0, v.Revision)}},
               "release_notes_de": "Neu", "release_notes_en": "New" }
             """);
     }
@@ -137,19 +137,70 @@ public sealed class WebStandTests : IClassFixture<WebStand>
         Assert.Equal((2019, "spotify"), (withCredentials.Year, withCredentials.Source));
     }
 
-    [Theory]
-    [InlineData(1, 0, UpdateCheckResultKind.UpdateAvailable)]
-    [InlineData(0, 1, UpdateCheckResultKind.UpdateAvailable)]
-    [InlineData(0, 0, UpdateCheckResultKind.UpToDate)]
-    public async Task TheUpdateCheckComparesVersionThenBuild(int minorStep, int buildStep, UpdateCheckResultKind expected)
+    [Fact]
+    public async Task WikidataIsTheFallbackForATrackMusicBrainzMisses()
     {
-        _stand.ServeVersion(minorStep, buildStep);
+        var settings = Settings();
+        settings.UseWikidata = true;
+
+        var result = await new YearLookupService().LookupYearAsync(Track("Neon Harbour", "Kai Lindqvist", "Harbour Lights"), settings);
+
+        Assert.Equal((2019, "wikidata"), (result.Year, result.Source));
+    }
+
+    [Fact]
+    public async Task ATagYearGetsItsGenreFromDiscogsWithTheAppKeyElseFromLastFm()
+    {
+        var file = new MusicFile(Path.Combine(TestEnvironment.DataDirectory, "New Order - Blue Monday.mp3"),
+            "Blue Monday", "New Order", "Substance", 1983, "", 240, AudioFormat.Mp3);
+        var settings = Settings();
+        settings.EnableGenreLookup = true;
+        settings.UseDiscogs = true;
+        settings.UseLastFm = true;
+        settings.LastFmApiKey = "lastfm-key";
+
+        // Without the app key Discogs is skipped, and Last.fm's lowercase tag is capitalized.
+        var fromLastFm = await new YearLookupService().LookupYearAsync(file, settings);
+        Environment.SetEnvironmentVariable("DJMUSICTAGGER_DISCOGS_KEY", "app-key");
+        Environment.SetEnvironmentVariable("DJMUSICTAGGER_DISCOGS_SECRET", "app-secret");
+        var fromDiscogs = await new YearLookupService().LookupYearAsync(file, settings);
+        Environment.SetEnvironmentVariable("DJMUSICTAGGER_DISCOGS_KEY", null);
+
+        Assert.Equal((1983, "tag", "Synth-Pop"), (fromLastFm.Year, fromLastFm.Source, fromLastFm.Genre));
+        Assert.Equal("Synth-pop", fromDiscogs.Genre);
+    }
+
+    [Fact]
+    public async Task AClaudeYearIsWrittenWithoutConfirmationAndOnlyOfferedWithIt()
+    {
+        var settings = new AppSettings
+        {
+            UseMusicBrainz = false,
+            SelectedProvider = AiProvider.Claude,
+            ApiKey = "sk-ant-test",
+            AiYearNeedsConfirmation = false,
+        };
+        var file = Track("Children", "Robert Miles", "Dreamland");
+
+        var written = await new YearLookupService().LookupYearAsync(file, settings);
+        settings.AiYearNeedsConfirmation = true;
+        var offered = await new YearLookupService().LookupYearAsync(file, settings);
+
+        Assert.Equal((1995, "ai"), (written.Year, written.Source));
+        Assert.Null(offered.Year);
+        Assert.Equal(1995, Assert.Single(offered.Suggestions).Year);
+    }
+
+    // The update-available branch picks its notes through App.Settings, the WPF application
+    // class, which cannot load on Linux; only the up-to-date and error branches run here.
+    [Fact]
+    public async Task AManifestOfTheRunningBuildIsUpToDate()
+    {
+        _stand.ServeRunningVersion();
 
         var result = await new UpdateCheckService().CheckForUpdatesAsync();
 
-        Assert.Equal(expected, result.Kind);
-        if (expected == UpdateCheckResultKind.UpdateAvailable)
-            Assert.Equal("New", result.Notes);
+        Assert.Equal(UpdateCheckResultKind.UpToDate, result.Kind);
     }
 
     [Fact]
