@@ -58,6 +58,8 @@ public sealed class AppSettings
     public string SpotifyClientSecret { get; set; } = "";
     public bool UseWikidata { get; set; }
     public bool UseDiscogs { get; set; }
+    /// <summary>Shown in the settings but not yet available; nothing reads it.</summary>
+    public bool UseShazam { get; set; }
     public bool UseLastFm { get; set; }
     public string LastFmApiKey { get; set; } = "";
 
