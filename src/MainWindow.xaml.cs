@@ -43,7 +43,7 @@ public partial class MainWindow : Window
     public void RefreshLicenseGate()
     {
         var licensed = LicenseManager.Shared.IsLicensed;
-        var gated = !licensed && LicenseManager.Shared.TrialExhausted;
+        var gated = LicenseManager.Shared.TrialExhausted;
         LicenseGate.Visibility = gated ? Visibility.Visible : Visibility.Collapsed;
         MainTabControl.Visibility = gated ? Visibility.Collapsed : Visibility.Visible;
         TrialBanner.Visibility = licensed ? Visibility.Collapsed : Visibility.Visible;
