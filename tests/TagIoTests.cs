@@ -86,6 +86,39 @@ public sealed class TagIoTests
     }
 
     [Fact]
+    public async Task AnMp3WriteReplacesTheId3v1TitleAndArtist()
+    {
+        var path = CreateAudio(NewFolder(), "v1.mp3");
+        static byte[] Field(string text, int length) => [.. System.Text.Encoding.Latin1.GetBytes(text), .. new byte[length - text.Length]];
+        File.AppendAllBytes(path, [.. "TAG"u8, .. Field("Old Title", 30), .. Field("Old Artist", 30), .. Field("Album", 30), .. "1980"u8, .. new byte[31]]);
+
+        await new UniversalTagWriter().WriteGenreAsync(path, "House", AudioFormat.Mp3, null, "New Title", "New Artist");
+
+        var tags = await new UniversalTagReader().ReadAsync(path);
+        Assert.Equal(("New Title", "New Artist", "Album", 1980), (tags.Title, tags.Artist, tags.Album, tags.Year ?? 0));
+    }
+
+    [Fact]
+    public async Task AnMp3WriteTurnsAV24TagIntoAValidV23Tag()
+    {
+        var path = CreateAudio(NewFolder(), "v24.mp3");
+        // TALB with the v2.4 data length flag: a synchsafe length before the UTF-8 text.
+        byte[] album = [0, 0, 0, 9, 0x03, .. "Kept €"u8];
+        byte[] frames = [.. "TALB"u8, .. Id3v2Handler.EncodeSynchsafe(album.Length), 0x00, 0x01, .. album];
+        File.WriteAllBytes(path, [.. "ID3"u8, 4, 0, 0, .. Id3v2Handler.EncodeSynchsafe(frames.Length), .. frames, .. File.ReadAllBytes(path)]);
+
+        await new UniversalTagWriter().WriteGenreAsync(path, "Disco 80er", AudioFormat.Mp3, 1983);
+
+        var tags = await new UniversalTagReader().ReadAsync(path);
+        Assert.Equal(("Kept €", "Disco 80er", 1983), (tags.Album, tags.Genre, tags.Year ?? 0));
+        // ID3v2.3 has no UTF-8: text frames are UTF-16 with a byte-order mark, the kept one too.
+        var data = File.ReadAllBytes(path);
+        Assert.Equal(3, data[3]);
+        Assert.Equal([0x01, 0xFF, 0xFE], data[(data.AsSpan().IndexOf("TCON"u8) + 10)..][..3]);
+        Assert.Equal([0x00, 0x01, 0xFF, 0xFE], data[(data.AsSpan().IndexOf("TALB"u8) + 9)..][..4]);
+    }
+
+    [Fact]
     public async Task AFormatWithoutTagWriterIsRejected()
     {
         var writer = new UniversalTagWriter();

@@ -620,8 +620,10 @@ public sealed class Id3v2Handler
                 var album   = ReadId3V1String(63, 30);
                 var yearStr = ReadId3V1String(93, 4);
 
-                if (title2.Length  > 0) legacyFrames.AddRange(BuildTextFrame("TIT2", title2));
-                if (artist2.Length > 0) legacyFrames.AddRange(BuildTextFrame("TPE1", artist2));
+                // A title or artist that this write gives replaces the old one instead of
+                // standing beside it.
+                if (title  is null && title2.Length  > 0) legacyFrames.AddRange(BuildTextFrame("TIT2", title2));
+                if (artist is null && artist2.Length > 0) legacyFrames.AddRange(BuildTextFrame("TPE1", artist2));
                 if (album.Length   > 0) legacyFrames.AddRange(BuildTextFrame("TALB", album));
                 // The old year is only carried over when no new year is given and it is four
                 // digits, for example "1998".
@@ -699,13 +701,34 @@ public sealed class Id3v2Handler
 
                 if (!newFrameIds.Contains(frameId))
                 {
+                    var status = existing[pos + 8];
+                    var format = existing[pos + 9];
+                    var body   = existing[(pos + 10)..dataEnd];
+                    if (version == 4)
+                    {
+                        // v2.4 frame flags sit one bit lower, a frame may be unsynchronised alone,
+                        // and the group byte, encryption method and synchsafe data length come
+                        // first. v2.3 wants the decompressed size, encryption method and group
+                        // byte in that order, and has no UTF-8, so UTF-8 text becomes UTF-16.
+                        if ((format & 0x02) != 0) { var raw = body; body = raw.Where((b, k) => !(b == 0 && k > 0 && raw[k - 1] == 0xFF)).ToArray(); }
+                        int g = (format & 0x40) != 0 ? 1 : 0, e = (format & 0x04) != 0 ? 1 : 0, d = (format & 0x01) != 0 ? 4 : 0;
+                        if (body.Length >= g + e + d)
+                        {
+                            byte[] size = (format & 0x08) != 0 && d == 4 ? BigEndianBytes((uint)DecodeSynchsafe(body[(g + e)..(g + e + 4)])) : [];
+                            body = [.. size, .. body[g..(g + e)], .. body[..g], .. body[(g + e + d)..]];
+                            if (frameId[0] == 'T' && (format & 0x0C) == 0 && body.Length > g && body[g] == 0x03)
+                                body = [.. body[..g], 0x01, .. System.Text.Encoding.Unicode.GetPreamble(), .. System.Text.Encoding.Unicode.GetBytes(System.Text.Encoding.UTF8.GetString(body, g + 1, body.Length - g - 1))];
+                        }
+                        status = (byte)((status << 1) & 0xE0);
+                        format = (byte)(((format & 0x08) != 0 ? 0x80 : 0) | ((format & 0x04) != 0 ? 0x40 : 0) | ((format & 0x40) != 0 ? 0x20 : 0));
+                    }
                     frames.Write(existing, pos, 4);
                     // The size is written as plain big-endian, the v2.3 form, however it was read.
                     // This re-encodes v2.4 synchsafe sizes for the v2.3 header written below.
-                    frames.Write(BigEndianBytes((uint)frameSize));
-                    // The two flag bytes are copied as they were.
-                    frames.Write(existing, pos + 8, 2); // Frame-Flags
-                    frames.Write(existing, pos + 10, dataEnd - (pos + 10));
+                    frames.Write(BigEndianBytes((uint)body.Length));
+                    frames.WriteByte(status);
+                    frames.WriteByte(format);
+                    frames.Write(body);
                 }
 
                 pos = dataEnd;
@@ -739,15 +762,15 @@ public sealed class Id3v2Handler
 
     /// <summary>
     /// Builds one text frame: a 4-byte ID, the payload length as big-endian, two zero flag bytes,
-    /// then the payload. Example: "House" gives a 6-byte payload and a 16-byte frame.
+    /// then the payload. Example: "House" gives a 13-byte payload and a 23-byte frame.
     /// </summary>
     private static byte[] BuildTextFrame(string id, string text)
     {
-        // TEXT: UTF-8 (encoding byte 3 = UTF-8, ID3v2.4)
-        var textBytes     = System.Text.Encoding.UTF8.GetBytes(text);
+        // TEXT: UTF-16 with a byte-order mark (encoding byte 1), as ID3v2.3 has no UTF-8
+        byte[] textBytes  = [.. System.Text.Encoding.Unicode.GetPreamble(), .. System.Text.Encoding.Unicode.GetBytes(text)];
         var frameData     = new byte[1 + textBytes.Length];
-        // Encoding byte 0x03 is followed by the UTF-8 bytes, with no trailing NUL.
-        frameData[0]      = 0x03;
+        // Encoding byte 0x01 is followed by the BOM and the UTF-16LE bytes, with no trailing NUL.
+        frameData[0]      = 0x01;
         Array.Copy(textBytes, 0, frameData, 1, textBytes.Length);
 
         using var frame = new MemoryStream();
