@@ -131,10 +131,21 @@ public sealed class WebStandTests : IClassFixture<WebStand>
         Assert.Null(withoutCredentials.Year);
         Assert.DoesNotContain(_stand.Log.Skip(logged), line => line.Contains("spotify.com"));
 
-        settings.SpotifyClientId = "client-id";
-        settings.SpotifyClientSecret = "client-secret";
+        settings.SpotifyClientId = SpotifyClientId;
+        settings.SpotifyClientSecret = SpotifyClientSecret;
         var withCredentials = await new YearLookupService().LookupYearAsync(file, settings);
         Assert.Equal((2019, "spotify"), (withCredentials.Year, withCredentials.Source));
+    }
+
+    private const string SpotifyClientId = "0123456789abcdef0123456789abcdef";
+    private const string SpotifyClientSecret = "fedcba9876543210fedcba9876543210";
+
+    [Fact]
+    public async Task TheSpotifyTokenIsNotReusedForOtherCredentials()
+    {
+        var spotify = new SpotifyService();
+        Assert.True(await spotify.TestConnectionAsync(SpotifyClientId, SpotifyClientSecret));
+        Assert.False(await spotify.TestConnectionAsync(SpotifyClientId, "not-the-secret"));
     }
 
     [Fact]

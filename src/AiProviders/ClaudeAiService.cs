@@ -108,6 +108,7 @@ public sealed class ClaudeAiService : IAiService
         {
             throw new AiException("Claude request failed: " + ex.Message);
         }
+        using var responseScope = response;
 
         var responseBody = await response.Content.ReadAsByteArrayAsync();
         if (!response.IsSuccessStatusCode)

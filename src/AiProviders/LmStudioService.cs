@@ -149,6 +149,7 @@ public sealed class LmStudioService : IAiService
         {
             throw new AiException("LM Studio request failed: " + ex.Message);
         }
+        using var responseScope = response;
 
         // The body is read before the status check so the server's error text can go into the
         // exception.

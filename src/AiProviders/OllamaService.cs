@@ -147,6 +147,7 @@ public sealed class OllamaService : IAiService
         {
             throw new AiException("Ollama request failed: " + ex.Message);
         }
+        using var responseScope = response;
 
         // The body is read before checking the status so that error responses carry Ollama's text
         // into the exception.

@@ -148,6 +148,7 @@ public sealed class OpenAiService : IAiService
         {
             throw new AiException("OpenAI request failed: " + ex.Message);
         }
+        using var responseScope = response;
 
         // The body is read first so that an error status can include the API's error text in the
         // exception.

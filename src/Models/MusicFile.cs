@@ -88,8 +88,9 @@ public sealed class MusicFile : INotifyPropertyChanged
             _year = value;
             OnPropertyChanged();
             // RaiseComputedChanged re-raises every derived property that reads Year through
-            // EffectiveYear.
+            // EffectiveYear; HasCompleteDecadeInGenre reads Year itself.
             RaiseComputedChanged();
+            OnPropertyChanged(nameof(HasCompleteDecadeInGenre));
         }
     }
 

@@ -20,10 +20,13 @@ public sealed class FileScannerService
         var result = new List<MusicFile>();
         if (!Directory.Exists(directoryPath)) return result;
 
-        var searchOption = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
-        // These options don't skip inaccessible entries, so an access error met while walking the
-        // tree propagates out of the scan.
-        var files = Directory.EnumerateFiles(directoryPath, "*", searchOption);
+        // Like EnumerateAudioFiles, inaccessible entries are skipped, so a folder the user may not
+        // read does not end the whole scan.
+        var files = Directory.EnumerateFiles(directoryPath, "*", new EnumerationOptions
+        {
+            RecurseSubdirectories = recursive,
+            IgnoreInaccessible    = true,
+        });
 
         foreach (var f in files)
         {

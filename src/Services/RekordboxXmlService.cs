@@ -197,17 +197,11 @@ public sealed class RekordboxXmlService
             DebugLogger.Shared.Log($"XML-Backup neben Original fehlgeschlagen ({backupPath}): {ex.Message} — Fallback nach Dokumente", DebugLogger.Level.Error);
         }
 
-        // Errors from this copy are swallowed, and this path is returned whether or not the copy
-        // happened.
+        // An error from this copy reaches Write's caller, so the library is not overwritten when
+        // no backup exists. As beside the original, an earlier copy of the day is kept.
         var fallbackDir = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         var fallback    = BackupDestination(xmlPath, fallbackDir);
-        try
-        {
-            File.Copy(xmlPath, fallback);
-        }
-        catch
-        {
-        }
+        if (!File.Exists(fallback)) File.Copy(xmlPath, fallback);
         return fallback;
     }
 

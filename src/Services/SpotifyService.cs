@@ -31,6 +31,8 @@ public sealed class SpotifyService
     /// </summary>
     private readonly SemaphoreSlim _tokenSemaphore = new(1, 1);
     private string? _cachedToken;
+    /// <summary>"id:secret" of the credentials the cached token was fetched with.</summary>
+    private string? _cachedTokenCredentials;
     /// <summary>
     /// FetchNewTokenAsync sets this 60 seconds before the real expiry; MinValue makes the very
     /// first call fetch a token.
@@ -48,6 +50,7 @@ public sealed class SpotifyService
     /// Shared by all lookups on this instance; FetchAsync only ever moves it later.
     /// </summary>
     private DateTime _pausedUntilUtc = DateTime.MinValue;
+    private readonly object _pauseLock = new();
     /// <summary>
     /// LookupWithFallbackAsync reads this so it does not spend a second search while a rate-limit
     /// pause is active.
@@ -127,10 +130,11 @@ public sealed class SpotifyService
         }
         finally
         {
-            // Each awaiting caller's finally calls TryRemove: the first removes the entry and
-            // later ones find nothing. Once a lookup has finished, the next call therefore hits
-            // the cache or starts a fresh lookup, also after a null result.
-            _inFlight.TryRemove(key, out _);
+            // Each awaiting caller's finally removes the entry only while it still holds this
+            // lookup: the first removes it, later ones leave a newer lookup for the key in place.
+            // Once a lookup has finished, the next call therefore hits the cache or starts a
+            // fresh lookup, also after a null result.
+            _inFlight.TryRemove(new KeyValuePair<string, Lazy<Task<(int? Year, string? Genre)?>>>(key, inFlight));
         }
     }
 
@@ -195,17 +199,17 @@ public sealed class SpotifyService
 
     /// <summary>
     /// Checks twice: a fast path without the semaphore, then again inside it, so callers that
-    /// waited do not fetch a second token.
+    /// waited do not fetch a second token. A token fetched with other credentials is not reused.
     /// </summary>
     private async Task<string?> GetTokenAsync(string clientId, string clientSecret)
     {
-        if (_cachedToken != null && DateTime.UtcNow < _tokenExpiryUtc)
+        if (_cachedToken != null && _cachedTokenCredentials == clientId + ":" + clientSecret && DateTime.UtcNow < _tokenExpiryUtc)
             return _cachedToken;
 
         await _tokenSemaphore.WaitAsync();
         try
         {
-            if (_cachedToken != null && DateTime.UtcNow < _tokenExpiryUtc)
+            if (_cachedToken != null && _cachedTokenCredentials == clientId + ":" + clientSecret && DateTime.UtcNow < _tokenExpiryUtc)
                 return _cachedToken;
             return await FetchNewTokenAsync(clientId, clientSecret);
         }
@@ -256,6 +260,7 @@ public sealed class SpotifyService
             var token = tokenEl.GetString()!;
             var expiresInSeconds = expiresEl.GetInt32();
             _cachedToken = token;
+            _cachedTokenCredentials = clientId + ":" + clientSecret;
             // Renews a minute early: expires_in 3600 keeps the token for 3540 seconds. A value
             // below 60 gives an expiry already past, so the next call fetches again.
             _tokenExpiryUtc = DateTime.UtcNow.AddSeconds(expiresInSeconds - 60);
@@ -407,9 +412,9 @@ public sealed class SpotifyService
                     // Rate-Limit bzw. Quota erreicht: einmal nach dem erlaubten Retry-After-Schlaf erneut versuchen.
                     var seconds = ReadRetryAfterSeconds(response) ?? 5;
                     var until = DateTime.UtcNow.AddSeconds(seconds);
-                    // The pause is only ever extended, so a shorter Retry-After from one request
-                    // cannot cut short a longer pause set by another.
-                    if (until > _pausedUntilUtc) _pausedUntilUtc = until;
+                    // The pause is only ever extended, under a lock, so a shorter Retry-After from
+                    // one request cannot cut short a longer pause set by another.
+                    lock (_pauseLock) { if (until > _pausedUntilUtc) _pausedUntilUtc = until; }
                     DebugLogger.Shared.Log($"Spotify {context}: HTTP 429 (Rate-Limit/Quota erreicht), Retry-After {seconds:0}s — {snippet}", DebugLogger.Level.Error);
                     // Retries at most once, because the recursive call passes allowRetry false,
                     // and its WaitForPauseAsync sleeps out the pause. Retry-After 8 gives an 8 s

@@ -95,6 +95,8 @@ public sealed class TagUpdateService
             {
                 writeTitle = file.Title;
                 writeArtist = file.Artist;
+                if (file.Title != file.TagTitle) priorTitle = file.TagTitle;
+                if (file.Artist != file.TagArtist) priorArtist = file.TagArtist;
                 DebugLogger.Shared.Log(
                     $"REPAIR: title='{file.Title}' artist='{file.Artist}' | {file.FileName}",
                     DebugLogger.Level.Write);
@@ -128,8 +130,8 @@ public sealed class TagUpdateService
             }
 
             // Registration happens before the write and snapshots genre and year as they were read
-            // into the model. The title and artist priors are null unless the fill branch set
-            // them.
+            // into the model. The title and artist priors are null unless the repair or fill
+            // branch set them.
             WriteUndoManager.Shared.Register(file.Url, file.Format, file.Genre, file.Year, priorTitle, priorArtist);
 
             int? effectiveYearForWrite;

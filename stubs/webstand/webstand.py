@@ -161,7 +161,8 @@ def spotify_token(req, path, params):
             if auth.startswith("Basic ") else ("", "", "")
     except ValueError:
         client_id = secret = ""
-    if not client_id or not secret:
+    # Client ids and secrets are 32 hex characters; anything else is no registered client.
+    if not all(re.fullmatch(r"[0-9a-f]{32}", v) for v in (client_id, secret)):
         return 400, {"error": "invalid_client", "error_description": "Invalid client"}
     token = "BQ" + secrets.token_urlsafe(40)
     SPOTIFY_TOKENS.add(token)
