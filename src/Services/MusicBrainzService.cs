@@ -208,9 +208,9 @@ public sealed class MusicBrainzService
         }
         finally
         {
-            // Each waiter removes the key when it finishes, so a later call either hits the cache
-            // or starts a fresh lookup.
-            _inFlight.TryRemove(key, out _);
+            // Each waiter removes the key when it finishes, while it still holds this lookup and
+            // not a newer one, so a later call either hits the cache or starts a fresh lookup.
+            _inFlight.TryRemove(new KeyValuePair<string, Lazy<Task<MbResult>>>(key, laze));
         }
     }
 
