@@ -383,12 +383,11 @@ public sealed class AutoModeViewModel : ViewModelBase
     /// <summary>
     /// Cancels the token of the current run. Tracks still waiting for a slot return without
     /// processing, and a track already mid-lookup finishes but its result is dropped. IsRunning is
-    /// cleared here, before the run's own cleanup.
+    /// left to the run's own cleanup, so Start stays disabled until the cancelled run has drained.
     /// </summary>
     public void CancelProcessing()
     {
         _cts?.Cancel();
-        IsRunning = false;
         AddLog(Translations.L("Verarbeitung abgebrochen.", "Processing cancelled."));
     }
 
