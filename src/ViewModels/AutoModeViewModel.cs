@@ -314,7 +314,9 @@ public sealed class AutoModeViewModel : ViewModelBase
             // Task.Run keeps parsing the XML off the UI thread; the await resumes on the caller's
             // context.
             var result = await Task.Run(() => _rekordbox.Load(path));
-            if (XmlPath != path) return; // stale result – user changed source
+            // Stale result: the user changed source, or a run has already loaded and updated its
+            // own copy, which must stay the cached one.
+            if (XmlPath != path || _rekordboxLoadResult is not null) return;
             _rekordboxLoadResult = result;
             AvailablePlaylists = result.Playlists;
             OnPropertyChanged(nameof(AvailablePlaylists));
@@ -424,8 +426,8 @@ public sealed class AutoModeViewModel : ViewModelBase
             Phase = ProcessingPhase.Scanning;
 
             // Reuses the background load when it finished. If it failed or is still pending, the
-            // XML is loaded again here, and a load exception goes to the catch at the end of this
-            // method.
+            // XML is loaded again here (a pending load's result is then dropped), and a load
+            // exception goes to the catch at the end of this method.
             var loadResult = _rekordboxLoadResult ?? _rekordbox.Load(xmlPath);
             _rekordboxLoadResult = loadResult;
             // Refreshed so AllowedTrackIds matches the selected ids against the playlists of this
