@@ -76,6 +76,10 @@ public partial class ProblemResolutionWindow : Window
     /// </summary>
     private int ResolvedCount => _rows.Count(r => r.EditedYear.HasValue);
     private int PendingCount => _rows.Count(r => !r.EditedYear.HasValue);
+    /// <summary>
+    /// Set by Apply before the callback is awaited, so row changes meanwhile cannot re-enable it.
+    /// </summary>
+    private bool _applying;
 
     public ProblemResolutionWindow(IReadOnlyList<MusicFile> problemFiles)
     {
@@ -115,8 +119,8 @@ public partial class ProblemResolutionWindow : Window
     {
         ResolvedCountText.Text = Translations.L($"{ResolvedCount} aufgelöst", $"{ResolvedCount} resolved");
         PendingCountText.Text = Translations.L($"{PendingCount} ausstehend", $"{PendingCount} pending");
-        // Apply stays disabled until at least one row has a year.
-        ApplySelectedButton.IsEnabled = ResolvedCount > 0;
+        // Apply stays disabled until at least one row has a year, and while an apply runs.
+        ApplySelectedButton.IsEnabled = ResolvedCount > 0 && !_applying;
     }
 
     private void OpenYearEditWindow(ProblemRow row)
@@ -174,6 +178,7 @@ public partial class ProblemResolutionWindow : Window
 
         // Disabling Apply while the callback is awaited keeps a second click from starting another
         // run.
+        _applying = true;
         ApplySelectedButton.IsEnabled = false;
         try
         {
