@@ -327,12 +327,14 @@ public sealed class ManualModeViewModel : ViewModelBase
 
     /// <summary>
     /// Merges dropped folders and files into the current list instead of replacing it. It returns
-    /// at once while busy, and it does not use the scan generation.
+    /// at once while busy. It notes the scan generation, so after a LoadDirectoryAsync meanwhile
+    /// its last partial batch stays out of the new folder's list.
     /// </summary>
     public async Task AddPathsAsync(IEnumerable<string> paths)
     {
         if (IsBusy) return;
         CancelOperation();
+        var generation = _scanGeneration;
         IsBusy = true;
         StatusMessage = Translations.L("Lese Dateien…", "Reading files…");
         _cts = new CancellationTokenSource();
@@ -369,7 +371,7 @@ public sealed class ManualModeViewModel : ViewModelBase
             {
                 // Cancellation is checked before and after each read, so a file read while
                 // cancelling is dropped. After the loop ends, the files already in the partial
-                // batch are still added below.
+                // batch are still added below, unless a new folder was loaded meanwhile.
                 if (token.IsCancellationRequested) break;
                 var file = await _scanner.TryReadFileAsync(path);
                 if (token.IsCancellationRequested) break;
@@ -380,7 +382,7 @@ public sealed class ManualModeViewModel : ViewModelBase
                     batch.Clear();
                 }
             }
-            AddBatch(batch);
+            if (generation == _scanGeneration) AddBatch(batch);
         }
         catch (OperationCanceledException) { }
         catch (Exception ex)
