@@ -1,8 +1,9 @@
 /*
  * Shows trial usage as a text and a progress bar out of 150 titles, with counts read from
  * LicenseManager.Shared, plus links to buy and to activate a license. ApplyTranslations rebuilds
- * the link texts and then calls Refresh, and it runs again on every LanguageChanged. After an
- * activation dialog confirms, the banner refreshes and raises LicenseActivated for subscribers.
+ * the link texts and then calls Refresh, and it runs again on every LanguageChanged while the
+ * banner is loaded. After an activation dialog confirms, the banner refreshes and raises
+ * LicenseActivated for subscribers.
  */
 using System;
 using System.Diagnostics;
@@ -28,7 +29,10 @@ public partial class TrialBannerView : UserControl
     {
         InitializeComponent();
         ApplyTranslations();
-        Translations.LanguageChanged += ApplyTranslations;
+        // The static event is held only while the banner is loaded, so a removed banner is not
+        // kept alive by it; removing first keeps a repeated Loaded from subscribing twice.
+        Loaded += (_, _) => { Translations.LanguageChanged -= ApplyTranslations; Translations.LanguageChanged += ApplyTranslations; };
+        Unloaded += (_, _) => Translations.LanguageChanged -= ApplyTranslations;
     }
 
     private void ApplyTranslations()
