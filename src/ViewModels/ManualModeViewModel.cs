@@ -391,8 +391,12 @@ public sealed class ManualModeViewModel : ViewModelBase
         }
         finally
         {
-            IsBusy = false;
-            StatusMessage = "";
+            // After a new folder was loaded meanwhile, its scan's busy flag and status stay.
+            if (generation == _scanGeneration)
+            {
+                IsBusy = false;
+                StatusMessage = "";
+            }
             RaiseCountsChanged();
         }
     }
