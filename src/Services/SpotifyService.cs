@@ -203,13 +203,14 @@ public sealed class SpotifyService
     /// </summary>
     private async Task<string?> GetTokenAsync(string clientId, string clientSecret)
     {
-        if (_cachedToken != null && _cachedTokenCredentials == clientId + ":" + clientSecret && DateTime.UtcNow < _tokenExpiryUtc)
+        var credentials = clientId + ":" + clientSecret;
+        if (_cachedToken != null && _cachedTokenCredentials == credentials && DateTime.UtcNow < _tokenExpiryUtc)
             return _cachedToken;
 
         await _tokenSemaphore.WaitAsync();
         try
         {
-            if (_cachedToken != null && _cachedTokenCredentials == clientId + ":" + clientSecret && DateTime.UtcNow < _tokenExpiryUtc)
+            if (_cachedToken != null && _cachedTokenCredentials == credentials && DateTime.UtcNow < _tokenExpiryUtc)
                 return _cachedToken;
             return await FetchNewTokenAsync(clientId, clientSecret);
         }

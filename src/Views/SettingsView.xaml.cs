@@ -49,21 +49,24 @@ public partial class SettingsView : UserControl
 
         ApplyTranslations();
         // On every language change the whole view is rebuilt by ApplyTranslations, not just the
-        // tab headers. This static event and the license one below are held only while the view is
-        // loaded (the tab control unloads it when another tab is chosen), so a dropped view is not
-        // kept alive by them; removing first keeps a repeated Loaded from subscribing twice.
-        Loaded += (_, _) => { Translations.LanguageChanged -= ApplyTranslations; Translations.LanguageChanged += ApplyTranslations; };
-        Unloaded += (_, _) => Translations.LanguageChanged -= ApplyTranslations;
-
-        // Refreshes the Info tab's license text whenever LicenseManager raises this event, and on
-        // each Loaded for changes made while the view was unloaded.
+        // tab headers. The Info tab's license text is refreshed whenever LicenseManager raises its
+        // event, and on each Loaded for changes made while the view was unloaded. Both static
+        // events are held only while the view is loaded (the tab control unloads it when another
+        // tab is chosen), so a dropped view is not kept alive by them; removing first keeps a
+        // repeated Loaded from subscribing twice.
         Loaded += (_, _) =>
         {
+            Translations.LanguageChanged -= ApplyTranslations;
+            Translations.LanguageChanged += ApplyTranslations;
             LicenseManager.LicenseStateChanged -= RefreshLicenseStatus;
             LicenseManager.LicenseStateChanged += RefreshLicenseStatus;
             RefreshLicenseStatus();
         };
-        Unloaded += (_, _) => LicenseManager.LicenseStateChanged -= RefreshLicenseStatus;
+        Unloaded += (_, _) =>
+        {
+            Translations.LanguageChanged -= ApplyTranslations;
+            LicenseManager.LicenseStateChanged -= RefreshLicenseStatus;
+        };
 
         // An unknown or empty stored key gives -1, which falls back to the first tab; for example,
         // a stored "processing" selects index 3.
