@@ -691,7 +691,7 @@ public sealed class AutoModeViewModel : ViewModelBase
         {
             // "?" stands in when ExtractDecade finds no decade in the genre.
             var label = DecadeCalculator.ExtractDecade(file.Genre, settings.DecadeRules) ?? "?";
-            return new ProcessingOutcomeResult { Path = file.Url, File = file, Kind = Outcome.Skipped(label) };
+            return new ProcessingOutcomeResult { Path = file.Url, File = file, Outcome = Outcome.Skipped(label) };
         }
 
         DebugLogger.Shared.Log($"[{idxStr}] XML LOOKUP: \"{file.Title}\" – \"{file.Artist}\"", DebugLogger.Level.Api);
@@ -704,7 +704,7 @@ public sealed class AutoModeViewModel : ViewModelBase
             // The lookup's suggestions stay on the file so manual resolution can offer them later.
             file.YearSuggestions = lookup.Suggestions;
             file.Status = ProcessingStatus.YearNotFound;
-            return new ProcessingOutcomeResult { Path = file.Url, File = file, Kind = Outcome.YearNotFound() };
+            return new ProcessingOutcomeResult { Path = file.Url, File = file, Outcome = Outcome.YearNotFound() };
         }
 
         int foundYear = year.Value;
@@ -718,7 +718,7 @@ public sealed class AutoModeViewModel : ViewModelBase
         DebugLogger.Shared.Log($"[{idxStr}] XML DONE: year={foundYear} genre={newGenre ?? "–"} | {file.FileName}", DebugLogger.Level.Api);
         // Called only once a year was found.
         LicenseManager.Shared.RecordFileProcessed();
-        return new ProcessingOutcomeResult { Path = file.Url, File = file, Kind = Outcome.XmlDone(foundYear, newGenre) };
+        return new ProcessingOutcomeResult { Path = file.Url, File = file, Outcome = Outcome.XmlDone(foundYear, newGenre) };
     }
 
     private async Task<ProcessingOutcomeResult> ProcessFileAsync(string path, int index, int total, AppSettings settings)
@@ -732,7 +732,7 @@ public sealed class AutoModeViewModel : ViewModelBase
         if (file is null)
         {
             DebugLogger.Shared.Log($"[{idxStr}] LOAD FAILED: {Path.GetFileName(path)}", DebugLogger.Level.Error);
-            return new ProcessingOutcomeResult { Path = path, File = null, Kind = Outcome.LoadFailed() };
+            return new ProcessingOutcomeResult { Path = path, File = null, Outcome = Outcome.LoadFailed() };
         }
 
         DebugLogger.Shared.Log(
@@ -743,7 +743,7 @@ public sealed class AutoModeViewModel : ViewModelBase
         {
             var label = DecadeCalculator.ExtractDecade(file.Genre, settings.DecadeRules) ?? "?";
             DebugLogger.Shared.Log($"[{idxStr}] SKIP: Jahrzehnt \"{label}\" bereits vorhanden", DebugLogger.Level.File);
-            return new ProcessingOutcomeResult { Path = path, File = file, Kind = Outcome.Skipped(label) };
+            return new ProcessingOutcomeResult { Path = path, File = file, Outcome = Outcome.Skipped(label) };
         }
 
         DebugLogger.Shared.Log($"[{idxStr}] LOOKUP START: \"{file.Title}\" – \"{file.Artist}\"", DebugLogger.Level.Api);
@@ -758,7 +758,7 @@ public sealed class AutoModeViewModel : ViewModelBase
         {
             file.YearSuggestions = lookup.Suggestions;
             file.Status = ProcessingStatus.YearNotFound;
-            return new ProcessingOutcomeResult { Path = path, File = file, Kind = Outcome.YearNotFound() };
+            return new ProcessingOutcomeResult { Path = path, File = file, Outcome = Outcome.YearNotFound() };
         }
 
         int foundYear = year.Value;
@@ -773,19 +773,19 @@ public sealed class AutoModeViewModel : ViewModelBase
         if (updateResult.Success && updateResult.WrittenGenre is not null)
         {
             DebugLogger.Shared.Log($"[{idxStr}] DONE: updated → \"{updateResult.WrittenGenre}\"", DebugLogger.Level.File);
-            return new ProcessingOutcomeResult { Path = path, File = file, Kind = Outcome.Updated(updateResult.WrittenGenre) };
+            return new ProcessingOutcomeResult { Path = path, File = file, Outcome = Outcome.Updated(updateResult.WrittenGenre) };
         }
         if (updateResult.Success)
         {
             DebugLogger.Shared.Log($"[{idxStr}] DONE: skipped (bereits aktuell)", DebugLogger.Level.File);
-            return new ProcessingOutcomeResult { Path = path, File = file, Kind = Outcome.AlreadyUpToDate() };
+            return new ProcessingOutcomeResult { Path = path, File = file, Outcome = Outcome.AlreadyUpToDate() };
         }
 
         string writeErr = updateResult.ErrorMessage ?? Translations.L("Unbekannter Fehler", "Unknown error");
         DebugLogger.Shared.Log($"[{idxStr}] DONE: WRITE ERROR — {writeErr}", DebugLogger.Level.Error);
         // The error status is kept on the file, which HandleResult adds to ProblemFiles.
         file.Status = ProcessingStatus.Error(writeErr);
-        return new ProcessingOutcomeResult { Path = path, File = file, Kind = Outcome.WriteFailed(writeErr) };
+        return new ProcessingOutcomeResult { Path = path, File = file, Outcome = Outcome.WriteFailed(writeErr) };
     }
 
     /// <summary>
@@ -797,7 +797,7 @@ public sealed class AutoModeViewModel : ViewModelBase
     private void HandleResult(ProcessingOutcomeResult result)
     {
         var name = Path.GetFileName(result.Path);
-        switch (result.Kind.Kind)
+        switch (result.Outcome.Kind)
         {
             case OutcomeKind.LoadFailed:
                 Stats.Problems++;
@@ -807,14 +807,14 @@ public sealed class AutoModeViewModel : ViewModelBase
             case OutcomeKind.Skipped:
                 Stats.Skipped++;
                 AddLog(Translations.L(
-                    $"Übersprungen: {name} – Jahrzehnt-Label \"{result.Kind.Label}\" bereits vorhanden",
-                    $"Skipped: {name} – decade label \"{result.Kind.Label}\" already present"), LogKind.Skipped);
+                    $"Übersprungen: {name} – Jahrzehnt-Label \"{result.Outcome.Label}\" bereits vorhanden",
+                    $"Skipped: {name} – decade label \"{result.Outcome.Label}\" already present"), LogKind.Skipped);
                 break;
             case OutcomeKind.Updated:
                 Stats.Updated++;
                 // Label holds the full written genre, so the decade is extracted for the log,
                 // falling back to the whole genre when none is found.
-                var label = DecadeCalculator.ExtractDecade(result.Kind.Label ?? "", App.Settings.DecadeRules) ?? result.Kind.Label ?? "";
+                var label = DecadeCalculator.ExtractDecade(result.Outcome.Label ?? "", App.Settings.DecadeRules) ?? result.Outcome.Label ?? "";
                 AddLog(Translations.L("Aktualisiert: " + name + " → " + label,
                                       "Updated: " + name + " → " + label), LogKind.Success);
                 break;
@@ -833,18 +833,18 @@ public sealed class AutoModeViewModel : ViewModelBase
                 break;
             case OutcomeKind.WriteFailed:
                 Stats.Problems++;
-                AddLog(Translations.L("Fehler: " + name + " – " + result.Kind.Label,
-                                      "Error: " + name + " – " + result.Kind.Label), LogKind.Error);
+                AddLog(Translations.L("Fehler: " + name + " – " + result.Outcome.Label,
+                                      "Error: " + name + " – " + result.Outcome.Label), LogKind.Error);
                 if (result.File is not null && ProblemFiles.Count < 200) ProblemFiles.Add(result.File);
                 break;
             case OutcomeKind.XmlDone:
                 Stats.Updated++;
                 // Year is non-null here because Outcome.XmlDone, the only factory that sets
                 // XmlDone, always sets it.
-                var decade = DecadeCalculator.Decade(result.Kind.Year!.Value, App.Settings.DecadeRules);
+                var decade = DecadeCalculator.Decade(result.Outcome.Year!.Value, App.Settings.DecadeRules);
                 AddLog(Translations.L("XML: " + name + " → " + decade, "XML: " + name + " → " + decade), LogKind.Success);
                 // Keyed by the result path, which ProcessXmlFileAsync sets to the track's Url.
-                _xmlPendingUpdates.Add(new RekordboxXmlService.UpdateEntry(result.Path, result.Kind.Year!.Value, result.Kind.Genre));
+                _xmlPendingUpdates.Add(new RekordboxXmlService.UpdateEntry(result.Path, result.Outcome.Year!.Value, result.Outcome.Genre));
                 break;
         }
         RaiseStatsChanged();
@@ -857,7 +857,7 @@ public sealed class AutoModeViewModel : ViewModelBase
     {
         public required string Path { get; init; }
         public MusicFile? File { get; init; }
-        public required Outcome Kind { get; init; }
+        public required Outcome Outcome { get; init; }
     }
 
     private enum OutcomeKind { LoadFailed, Skipped, Updated, AlreadyUpToDate, YearNotFound, WriteFailed, XmlDone }
@@ -899,8 +899,7 @@ public sealed class AutoModeViewModel : ViewModelBase
         IsRunning = false;
 
         LogKind kind = result.Failed > 0 ? LogKind.Error : LogKind.Info;
-        var msg = $"Rückgängig: {result.Restored} Dateien wiederhergestellt{(result.Failed > 0 ? $", {result.Failed} Fehler" : "")}.";
-        AddLog(Translations.L(msg, $"Undo: {result.Restored} files restored{(result.Failed > 0 ? $", {result.Failed} errors" : "")}."), kind);
+        AddLog(Translations.L($"Rückgängig: {result.Restored} Dateien wiederhergestellt{(result.Failed > 0 ? $", {result.Failed} Fehler" : "")}.", $"Undo: {result.Restored} files restored{(result.Failed > 0 ? $", {result.Failed} errors" : "")}."), kind);
     }
 
     public void ResolveProblemFiles()

@@ -346,12 +346,11 @@ public sealed class ManualModeViewModel : ViewModelBase
             {
                 if (Directory.Exists(path))
                 {
-                    var dir = path;
                     var recursive = App.Settings.IncludeSubfolders;
-                    FileScannerService.LogScan(dir, recursive);
+                    FileScannerService.LogScan(path, recursive);
                     // Folders are enumerated on the thread pool with the current IncludeSubfolders
-                    // value; dir and recursive are copied to locals for the closure.
-                    collected.AddRange(await Task.Run(() => _scanner.EnumerateAudioFiles(dir, recursive, token), token));
+                    // value; recursive is copied to a local for the closure.
+                    collected.AddRange(await Task.Run(() => _scanner.EnumerateAudioFiles(path, recursive, token), token));
                 }
                 else if (File.Exists(path))
                 {
