@@ -777,7 +777,7 @@ public partial class HelpView
         panel.Children.Add(new SymbolIcon
         {
             Symbol = icon,
-            FontSize = _navIconSize,
+            FontSize = NavIconSize,
             Margin = new Thickness(0, 0, 8, 0),
             Foreground = ThemeBrushes.Secondary,
             VerticalAlignment = VerticalAlignment.Center,
@@ -795,7 +795,7 @@ public partial class HelpView
     /// Font size for the icons in the list. It is declared after its use, which C# allows for
     /// members. The heading icon has its own size of 24, set in the markup.
     /// </summary>
-    private const double _navIconSize = 15;
+    private const double NavIconSize = 15;
 
     /// <summary>
     /// Shows the page for the newly selected entry. Both guards return silently: the first when the

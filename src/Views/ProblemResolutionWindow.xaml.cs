@@ -250,8 +250,8 @@ public partial class ProblemResolutionWindow : Window
         {
             File = file;
             // Keeps at most the first four suggestions, in their original order.
-            Chips = System.Linq.Enumerable
-                .Take(file.YearSuggestions, 4)
+            Chips = file.YearSuggestions
+                .Take(4)
                 .Select(s => new SuggestionChip(s))
                 .ToList();
             // The row starts unresolved, so this loop leaves every chip inactive.

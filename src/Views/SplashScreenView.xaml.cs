@@ -14,8 +14,8 @@ public partial class SplashScreenView : UserControl
 
         var version = Assembly.GetExecutingAssembly().GetName().Version;
         var simple  = version?.ToString(3) ?? "0.0.0";
-        var build   = version is null ? 0 : version.Revision;
-        VersionText.Text   = Translations.L($"Version {simple} ({build})", $"Version {simple} ({build})");
+        var revision = version is null ? 0 : version.Revision;
+        VersionText.Text   = Translations.L($"Version {simple} ({revision})", $"Version {simple} ({revision})");
         CopyrightText.Text = Translations.L("© 2026 DJ QUATAREX. Alle Rechte vorbehalten.", "© 2026 DJ QUATAREX. All rights reserved.");
     }
 }

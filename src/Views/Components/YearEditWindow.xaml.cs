@@ -127,8 +127,8 @@ public partial class YearEditWindow : Window
                 if (!DecadeCalculator.IsPlausibleYear(year))
                 {
                     YearErrorText.Text = Translations.L(
-                        $"Jahr muss zwischen 1920 und {yearNow + 1} liegen.",
-                        $"Year must be between 1920 and {yearNow + 1}.");
+                        $"Jahr muss zwischen {DecadeCalculator.EarliestYear} und {yearNow + 1} liegen.",
+                        $"Year must be between {DecadeCalculator.EarliestYear} and {yearNow + 1}.");
                     YearErrorText.Visibility = Visibility.Visible;
                 }
                 else
