@@ -17,9 +17,6 @@ using DJMusicTagger.App.Utilities;
 using DJMusicTagger.App.ViewModels;
 using Microsoft.Win32;
 
-using FolderBrowserDialog = Microsoft.Win32.OpenFolderDialog;
-using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
-
 namespace DJMusicTagger.App.Views;
 
 public partial class AutoModeView : UserControl
@@ -109,7 +106,7 @@ public partial class AutoModeView : UserControl
 
     private void SelectDirectoryButton_Click(object sender, RoutedEventArgs e)
     {
-        var dialog = new FolderBrowserDialog
+        var dialog = new OpenFolderDialog
         {
             Title = Translations.L("Verzeichnis wählen", "Choose Directory"),
         };
