@@ -191,14 +191,14 @@ public sealed class MusicBrainzService
 
         // Lazy's default thread-safe mode runs the factory once. If two threads race in GetOrAdd,
         // only the stored Lazy is evaluated, so only one LookupUncachedAsync starts.
-        var laze = _inFlight.GetOrAdd(key,
+        var inFlight = _inFlight.GetOrAdd(key,
             _ => new Lazy<Task<MbResult>>(() => LookupUncachedAsync(title, artist ?? "", validateAgainst)));
 
         try
         {
             // Every waiter awaits the same task; a NetworkException thrown by the search reaches
             // all of them.
-            var result = await laze.Value;
+            var result = await inFlight.Value;
 
             // Nur Treffer mit Jahr werden gecacht, damit ein späterer Lauf erneut anfragt.
             if (result.Year.HasValue)
@@ -210,7 +210,7 @@ public sealed class MusicBrainzService
         {
             // Each waiter removes the key when it finishes, while it still holds this lookup and
             // not a newer one, so a later call either hits the cache or starts a fresh lookup.
-            _inFlight.TryRemove(new KeyValuePair<string, Lazy<Task<MbResult>>>(key, laze));
+            _inFlight.TryRemove(new KeyValuePair<string, Lazy<Task<MbResult>>>(key, inFlight));
         }
     }
 
@@ -415,15 +415,14 @@ public sealed class MusicBrainzService
                 // no data.
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
-                    var status = response.StatusCode;
                     var bytes = await response.Content.ReadAsByteArrayAsync();
-                    return new Fetched(status, bytes);
+                    return new Fetched(response.StatusCode, bytes);
                 }
 
                 var code = (int)response.StatusCode;
                 // Statuses other than 503 and 429 (for example 404 or 400) are treated as no match
                 // without retrying.
-                if (code != 503 && code != 429)
+                if (code != (int)HttpStatusCode.ServiceUnavailable && code != (int)HttpStatusCode.TooManyRequests)
                 {
                     DebugLogger.Shared.Log($"MB HTTP {code} ({what})", DebugLogger.Level.Error);
                     return new Fetched(response.StatusCode, null);

@@ -19,7 +19,7 @@ namespace DJMusicTagger.App.Services;
 
 // Sicherer Reader/Writer für rekordbox-Bibliothekseinträge (XML-Export).
 // Härtungen: DTD/XXE deaktiviert, absolute file://-Pfade (Location), Atomic Write +
-// Timestamped Backup (AP-4, AP-7), defensive Playlist/Node-Parser.
+// Timestamped Backup, defensive Playlist/Node-Parser.
 public sealed class RekordboxXmlService
 {
     // Ergebnis des Ladens einer rekordbox-XML-Datei. Hält das geparste XDocument, eine
@@ -71,7 +71,7 @@ public sealed class RekordboxXmlService
 
             // A track without TrackID is stored with an empty string, so it cannot match any
             // playlist Key.
-            var keyStr = (string?)track.Attribute("TrackID") ?? "";
+            var trackId = (string?)track.Attribute("TrackID") ?? "";
 
             // Duration wird aus der XML nicht übernommen → 0.
             var mf = new MusicFile(resolved, name, artist, album, existYear, genre,
@@ -81,7 +81,7 @@ public sealed class RekordboxXmlService
             // only the later element and TrackID; Write later finds elements by exact,
             // case-sensitive string match on this path.
             elements[resolved] = track;
-            trackIds[resolved] = keyStr;
+            trackIds[resolved] = trackId;
             files.Add(mf);
         }
 
@@ -138,7 +138,7 @@ public sealed class RekordboxXmlService
         return uri.LocalPath;
     }
 
-    // Atomic Write + Timestamped Backup (AP-4, AP-7).
+    // Atomic Write + Timestamped Backup.
     public string Write(LoadResult result, IReadOnlyList<UpdateEntry> updates)
     {
         // The backup is copied from disk before any attribute changes, so it holds the file as it
@@ -193,7 +193,7 @@ public sealed class RekordboxXmlService
         }
         catch (Exception ex)
         {
-            // Schema-/Schreibhürde muss sichtbar sein (Golden Rule: protokolliert, kein Crash).
+            // Schema-/Schreibhürde muss sichtbar sein (protokolliert, kein Crash).
             DebugLogger.Shared.Log($"XML-Backup neben Original fehlgeschlagen ({backupPath}): {ex.Message} — Fallback nach Dokumente", DebugLogger.Level.Error);
         }
 

@@ -287,7 +287,7 @@ public sealed class SpotifyService
             ? "track:" + title
             : "track:" + title + " artist:" + artist;
 
-        var url = TryCreateUri($"https://api.spotify.com/v1/search?q={Uri.EscapeDataString(query)}&type=track&limit=1");
+        var url = TryCreateUri($"{ApiUrl}/search?q={Uri.EscapeDataString(query)}&type=track&limit=1");
         if (url == null)
         {
             DebugLogger.Shared.Log($"Spotify: ungültige Such-URL für Query '{query}'", DebugLogger.Level.Error);
@@ -408,7 +408,7 @@ public sealed class SpotifyService
             {
                 var snippet = Encoding.UTF8.GetString(raw, 0, Math.Min(raw.Length, 300));
                 var status = (int)response.StatusCode;
-                if (status == 429)
+                if (response.StatusCode == HttpStatusCode.TooManyRequests)
                 {
                     // Rate-Limit bzw. Quota erreicht: einmal nach dem erlaubten Retry-After-Schlaf erneut versuchen.
                     var seconds = ReadRetryAfterSeconds(response) ?? 5;

@@ -149,10 +149,9 @@ public sealed class TagUpdateService
                 // Otherwise null is passed unless overwriting is enabled or the file has no year.
                 // For example, Year 1998 with overwrite off gives null, while a missing Year gives
                 // EffectiveYear.
-                int? yearForWrite = settings.OverwriteExistingYear || file.Year is null
+                effectiveYearForWrite = settings.OverwriteExistingYear || file.Year is null
                     ? file.EffectiveYear
                     : null;
-                effectiveYearForWrite = yearForWrite;
             }
 
             await _writer.WriteGenreAsync(file.Url, newGenre, file.Format, effectiveYearForWrite,

@@ -148,9 +148,9 @@ public sealed class YearLookupService
         var skipStandardSearch = false;
 
         // 2. Mashup — die Teile einzeln suchen; scheitert das, entfällt die Standardsuche.
-        if (!string.IsNullOrEmpty(artist) && DJMusicTagger.App.Utilities.TitleCleaner.MashupParts(title) is { } mashupParts)
+        if (!string.IsNullOrEmpty(artist) && TitleCleaner.MashupParts(title) is { } mashupParts)
         {
-            DJMusicTagger.App.Utilities.DebugLogger.Shared.Log($"MASHUP erkannt: {string.Join(" | ", mashupParts)} | {file.FileName}", DJMusicTagger.App.Utilities.DebugLogger.Level.Api);
+            DebugLogger.Shared.Log($"MASHUP erkannt: {string.Join(" | ", mashupParts)} | {file.FileName}", DebugLogger.Level.Api);
             // Mashup handling needs a non-empty artist, because the parts are matched against
             // artist groups taken from it.
             var mashupResult = await LookupMashupAsync(mashupParts, artist, ctx);
@@ -175,9 +175,9 @@ public sealed class YearLookupService
             // RemixBaseTitle finds a base title.
             if (candidates.Count > 0 && !isRemix)
             {
-                DJMusicTagger.App.Utilities.DebugLogger.Shared.Log(
+                DebugLogger.Shared.Log(
                     $"Volltitel-Suche übersprungen | {file.FileName}",
-                    DJMusicTagger.App.Utilities.DebugLogger.Level.Api);
+                    DebugLogger.Level.Api);
             }
             else if (await FindYearAsync(title, ctx, "") is { } hit)
             {
@@ -190,9 +190,9 @@ public sealed class YearLookupService
             // with a strong MusicBrainz or Spotify year wins and is refined under its own string.
             foreach (var candidate in candidates)
             {
-                DJMusicTagger.App.Utilities.DebugLogger.Shared.Log(
+                DebugLogger.Shared.Log(
                     $"RETRY mit bereinigtem Titel '{candidate}' (original: '{file.Title}')",
-                    DJMusicTagger.App.Utilities.DebugLogger.Level.Api);
+                    DebugLogger.Level.Api);
                 if (await FindYearAsync(candidate, ctx, " (retry)") is { } hit)
                     return await FinishHitAsync(hit, candidate, ctx);
             }
@@ -202,9 +202,9 @@ public sealed class YearLookupService
             {
                 // Reached only when no title gave a strong year; the first weak MusicBrainz year
                 // recorded during those searches is used without Wikidata refinement.
-                DJMusicTagger.App.Utilities.DebugLogger.Shared.Log(
+                DebugLogger.Shared.Log(
                     $"MB: unsicherer Treffer {weak.Year} wird mangels Alternative verwendet | {file.FileName}",
-                    DJMusicTagger.App.Utilities.DebugLogger.Level.Api);
+                    DebugLogger.Level.Api);
                 var weakGenre = await ResolveGenreAsync(weak.Genre, title, ctx);
                 return new CoreResult(weak.Year, weakGenre, "musicbrainz");
             }
@@ -216,7 +216,7 @@ public sealed class YearLookupService
                 var queryTitle = candidates.Count > 0 ? candidates[^1] : title;
                 if (await _wikidata.LookupYearAsync(queryTitle, artist) is { } wdYear)
                 {
-                    DJMusicTagger.App.Utilities.DebugLogger.Shared.Log($"Wikidata (Rückfall): Jahr {wdYear} | {file.FileName}", DJMusicTagger.App.Utilities.DebugLogger.Level.Api);
+                    DebugLogger.Shared.Log($"Wikidata (Rückfall): Jahr {wdYear} | {file.FileName}", DebugLogger.Level.Api);
                     // No genre came from Wikidata itself, so the genre comes from MbGenre or,
                     // failing that, the genre chain.
                     var wdGenre = await ResolveGenreAsync(ctx.MbGenre, title, ctx);
@@ -556,20 +556,20 @@ public sealed class YearLookupService
                 }
         }
 
-        var found1 = years.Where(y => y.HasValue).Select(y => y!.Value).ToList();
+        var foundYears = years.Where(y => y.HasValue).Select(y => y!.Value).ToList();
         // A year is produced only when every part resolved; the counts differ as soon as one slot
         // in years is null.
-        if (found1.Count == parts.Count)
+        if (foundYears.Count == parts.Count)
         {
             // Example: parts resolved to 2004 and 1999 give Older 1999, First 2004 (years[0]), and
             // every other mode the newest year, 2004.
             var chosen = settings.MashupYearMode switch
             {
-                MashupYearMode.Older => found1.Min(),
+                MashupYearMode.Older => foundYears.Min(),
                 MashupYearMode.First => years[0]!.Value,
-                _                    => found1.Max()
+                _                    => foundYears.Max()
             };
-            DebugLogger.Shared.Log($"MASHUP: Jahre [{string.Join(", ", found1)}] → {chosen} ({settings.MashupYearMode.ToString().ToLowerInvariant()}) | {ctx.FileName}", DebugLogger.Level.Api);
+            DebugLogger.Shared.Log($"MASHUP: Jahre [{string.Join(", ", foundYears)}] → {chosen} ({settings.MashupYearMode.ToString().ToLowerInvariant()}) | {ctx.FileName}", DebugLogger.Level.Api);
             // The genre chain is asked with the first part's title when no part supplied a genre.
             var chosenGenre = await ResolveGenreAsync(firstGenre, parts[0], ctx);
             return (chosen, chosenGenre);
