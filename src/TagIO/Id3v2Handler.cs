@@ -315,8 +315,8 @@ public sealed class Id3v2Handler
 
             // Chunks are padded to an even length. A 5-byte chunk, for example, advances pos by 8
             // + 6.
-            var padding = chunkSize + (chunkSize % 2);
-            pos = dataStart + padding;
+            var paddedSize = chunkSize + (chunkSize % 2);
+            pos = dataStart + paddedSize;
         }
 
         return null;
@@ -348,8 +348,8 @@ public sealed class Id3v2Handler
                 return new ByteRange(dataStart, dataEnd);
             }
 
-            var padding = chunkSize + (chunkSize % 2);
-            pos = dataStart + padding;
+            var paddedSize = chunkSize + (chunkSize % 2);
+            pos = dataStart + paddedSize;
         }
 
         return null;
@@ -400,7 +400,7 @@ public sealed class Id3v2Handler
             if (frameSize < 0) break;
 
             var dataStart = pos + 10;
-            var dataEnd   = dataStart + (int)frameSize;
+            var dataEnd   = dataStart + frameSize;
 
             if (dataEnd > id3Data.Length) break;
 
@@ -460,7 +460,7 @@ public sealed class Id3v2Handler
             if (frameSize < 0) break;
 
             // dataEnd is the offset just past the frame: the 10-byte header plus the payload.
-            var dataEnd = pos + 10 + (int)frameSize;
+            var dataEnd = pos + 10 + frameSize;
 
             if (dataEnd > id3Data.Length) break;
 
@@ -615,15 +615,15 @@ public sealed class Id3v2Handler
                     System.Text.Encoding.Latin1.GetString(existingData, baseOffset + offset, length)
                         .Trim('\0', ' ', '\t');
 
-                var title2  = ReadId3V1String(3,  30);
-                var artist2 = ReadId3V1String(33, 30);
+                var v1Title  = ReadId3V1String(3,  30);
+                var v1Artist = ReadId3V1String(33, 30);
                 var album   = ReadId3V1String(63, 30);
                 var yearStr = ReadId3V1String(93, 4);
 
                 // A title or artist that this write gives replaces the old one instead of
                 // standing beside it.
-                if (title  is null && title2.Length  > 0) legacyFrames.AddRange(BuildTextFrame("TIT2", title2));
-                if (artist is null && artist2.Length > 0) legacyFrames.AddRange(BuildTextFrame("TPE1", artist2));
+                if (title  is null && v1Title.Length  > 0) legacyFrames.AddRange(BuildTextFrame("TIT2", v1Title));
+                if (artist is null && v1Artist.Length > 0) legacyFrames.AddRange(BuildTextFrame("TPE1", v1Artist));
                 if (album.Length   > 0) legacyFrames.AddRange(BuildTextFrame("TALB", album));
                 // The old year is only carried over when no new year is given and it is four
                 // digits, for example "1998".
@@ -692,7 +692,7 @@ public sealed class Id3v2Handler
                     break;
                 }
 
-                var dataEnd      = pos + 10 + (int)frameSize;
+                var dataEnd      = pos + 10 + frameSize;
                 if (dataEnd > existing.Length)
                 {
                     DebugLogger.Shared.Log($"ID3: Frame-Kopie abgebrochen bei {frameId} (Frame-Ende hinter Tag-Ende) — {existing.Length - pos} Bytes nicht übernommen", DebugLogger.Level.Error);
