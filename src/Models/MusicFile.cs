@@ -53,7 +53,7 @@ public sealed class MusicFile : INotifyPropertyChanged
     public int? OriginalYearTag { get; }
     public DateTime? AddedDate { get; }
     public DateTime? ModifiedDate { get; }
-    public string Url { get; }
+    public string FilePath { get; }
 
     /// <summary>Roher Titel, wie die Datei ihn trägt (kann leer sein).</summary>
     public string TagTitle { get; }
@@ -247,8 +247,8 @@ public sealed class MusicFile : INotifyPropertyChanged
     /// <summary>
     /// Falls back to an empty string when Path.GetDirectoryName returns null.
     /// </summary>
-    public string Directory => Path.GetDirectoryName(Url) ?? "";
-    public string FileName => Path.GetFileName(Url);
+    public string Directory => Path.GetDirectoryName(FilePath) ?? "";
+    public string FileName => Path.GetFileName(FilePath);
 
     /// <summary>Non-null sort key: <c>-1</c> ⇒ sortiert unterhalb jedes gültigen Jahres (inkl. Jahr 0).</summary>
     public int YearForSort => EffectiveYear ?? -1;
@@ -337,13 +337,13 @@ public sealed class MusicFile : INotifyPropertyChanged
         OnPropertyChanged(nameof(YearDisplay));
     }
 
-    public MusicFile(string url, string? title, string? artist, string? album,
+    public MusicFile(string filePath, string? title, string? artist, string? album,
                      int? year, string? genre,
                      double duration, AudioFormat format, bool wasAutoFixed = false,
                      string? tagTitle = null, string? tagArtist = null,
                      DateTime? addedDate = null, DateTime? modifiedDate = null)
     {
-        Url = url;
+        FilePath = filePath;
         // The same year initialises both the fixed OriginalYearTag and the editable Year.
         OriginalYearTag = year;
         AddedDate = addedDate;
@@ -354,7 +354,7 @@ public sealed class MusicFile : INotifyPropertyChanged
         // An empty title becomes the file name without its extension, e.g. "C:\Music\song.mp3"
         // gives "song"; TagTitle still keeps the raw value.
         _title = string.IsNullOrEmpty(title)
-            ? Path.GetFileNameWithoutExtension(url)
+            ? Path.GetFileNameWithoutExtension(filePath)
             : title!;
         _artist = artist!;
         _album = album!;

@@ -41,7 +41,7 @@ public sealed class FileScannerService
         }
 
         // Sort by path using an ordinal comparison.
-        result.Sort((a, b) => string.CompareOrdinal(a.Url, b.Url));
+        result.Sort((a, b) => string.CompareOrdinal(a.FilePath, b.FilePath));
         return result;
     }
 
@@ -115,7 +115,7 @@ public sealed class FileScannerService
             // tagTitle and tagArtist keep the reader's values, which come after its
             // track-number repair but before the file-name fallback.
             return new MusicFile(
-                url: path,
+                filePath: path,
                 title: title,
                 artist: artist,
                 album: td.Album,

@@ -132,7 +132,7 @@ public sealed class TagUpdateService
             // Registration happens before the write and snapshots genre and year as they were read
             // into the model. The title and artist priors are null unless the repair or fill
             // branch set them.
-            WriteUndoManager.Shared.Register(file.Url, file.Format, file.Genre, file.Year, priorTitle, priorArtist);
+            WriteUndoManager.Shared.Register(file.FilePath, file.Format, file.Genre, file.Year, priorTitle, priorArtist);
 
             int? effectiveYearForWrite;
             // Remix rule: in OriginalYear mode, with no original year for the decade and a
@@ -154,7 +154,7 @@ public sealed class TagUpdateService
                     : null;
             }
 
-            await _writer.WriteGenreAsync(file.Url, newGenre, file.Format, effectiveYearForWrite,
+            await _writer.WriteGenreAsync(file.FilePath, newGenre, file.Format, effectiveYearForWrite,
                 writeTitle, writeArtist);
 
             // The model takes the filled values only after the write returns, so a failed write
@@ -173,7 +173,7 @@ public sealed class TagUpdateService
             // is still success.
             try
             {
-                verified = await _writer.ReadGenreAsync(file.Url, file.Format);
+                verified = await _writer.ReadGenreAsync(file.FilePath, file.Format);
             }
             catch
             {

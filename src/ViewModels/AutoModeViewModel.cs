@@ -236,7 +236,7 @@ public sealed class AutoModeViewModel : ViewModelBase
 
     /// <summary>
     /// There are three cases: nothing loaded gives 0, no active filter gives every track, and an
-    /// active filter with no playlists selected gives 0. Otherwise a track counts only if its Url
+    /// active filter with no playlists selected gives 0. Otherwise a track counts only if its FilePath
     /// has an id in TrackIdByPath and that id belongs to a selected playlist. Example: 1200 tracks
     /// where 80 ids appear in the selected playlists gives 80, or fewer if some of those tracks
     /// have no TrackIdByPath entry.
@@ -250,7 +250,7 @@ public sealed class AutoModeViewModel : ViewModelBase
             if (!IsPlaylistFilterActive) return result.MusicFiles.Count;
             if (SelectedPlaylistIds.Count == 0) return 0;
             var allowed = AllowedTrackIds(result);
-            return result.MusicFiles.Count(f => result.TrackIdByPath.TryGetValue(f.Url, out var id) && allowed.Contains(id));
+            return result.MusicFiles.Count(f => result.TrackIdByPath.TryGetValue(f.FilePath, out var id) && allowed.Contains(id));
         }
     }
 
@@ -436,7 +436,7 @@ public sealed class AutoModeViewModel : ViewModelBase
 
             // Apply playlist filter if active
             List<MusicFile> tracksToProcess;
-            // With the filter active, only tracks whose Url maps to an id in a selected playlist
+            // With the filter active, only tracks whose FilePath maps to an id in a selected playlist
             // are processed.
             if (IsPlaylistFilterActive)
             {
@@ -451,10 +451,10 @@ public sealed class AutoModeViewModel : ViewModelBase
                     return;
                 }
                 var allowed = AllowedTrackIds(loadResult);
-                // Tracks whose Url has no entry in TrackIdByPath are left out even if a selected
+                // Tracks whose FilePath has no entry in TrackIdByPath are left out even if a selected
                 // playlist exists.
                 tracksToProcess = loadResult.MusicFiles
-                    .Where(f => loadResult.TrackIdByPath.TryGetValue(f.Url, out var id) && allowed.Contains(id))
+                    .Where(f => loadResult.TrackIdByPath.TryGetValue(f.FilePath, out var id) && allowed.Contains(id))
                     .ToList();
                 AddLog(Translations.L(
                     $"Playlist-Filter: {tracksToProcess.Count} von {loadResult.MusicFiles.Count} Tracks",
@@ -691,7 +691,7 @@ public sealed class AutoModeViewModel : ViewModelBase
         {
             // "?" stands in when ExtractDecade finds no decade in the genre.
             var label = DecadeCalculator.ExtractDecade(file.Genre, settings.DecadeRules) ?? "?";
-            return new ProcessingOutcomeResult { Path = file.Url, File = file, Outcome = Outcome.Skipped(label) };
+            return new ProcessingOutcomeResult { Path = file.FilePath, File = file, Outcome = Outcome.Skipped(label) };
         }
 
         DebugLogger.Shared.Log($"[{idxStr}] XML LOOKUP: \"{file.Title}\" – \"{file.Artist}\"", DebugLogger.Level.Api);
@@ -704,7 +704,7 @@ public sealed class AutoModeViewModel : ViewModelBase
             // The lookup's suggestions stay on the file so manual resolution can offer them later.
             file.YearSuggestions = lookup.Suggestions;
             file.Status = ProcessingStatus.YearNotFound;
-            return new ProcessingOutcomeResult { Path = file.Url, File = file, Outcome = Outcome.YearNotFound() };
+            return new ProcessingOutcomeResult { Path = file.FilePath, File = file, Outcome = Outcome.YearNotFound() };
         }
 
         int foundYear = year.Value;
@@ -718,7 +718,7 @@ public sealed class AutoModeViewModel : ViewModelBase
         DebugLogger.Shared.Log($"[{idxStr}] XML DONE: year={foundYear} genre={newGenre ?? "–"} | {file.FileName}", DebugLogger.Level.Api);
         // Called only once a year was found.
         LicenseManager.Shared.RecordFileProcessed();
-        return new ProcessingOutcomeResult { Path = file.Url, File = file, Outcome = Outcome.XmlDone(foundYear, newGenre) };
+        return new ProcessingOutcomeResult { Path = file.FilePath, File = file, Outcome = Outcome.XmlDone(foundYear, newGenre) };
     }
 
     private async Task<ProcessingOutcomeResult> ProcessFileAsync(string path, int index, int total, AppSettings settings)
@@ -843,7 +843,7 @@ public sealed class AutoModeViewModel : ViewModelBase
                 // XmlDone, always sets it.
                 var decade = DecadeCalculator.Decade(result.Outcome.Year!.Value, App.Settings.DecadeRules);
                 AddLog(Translations.L("XML: " + name + " → " + decade, "XML: " + name + " → " + decade), LogKind.Success);
-                // Keyed by the result path, which ProcessXmlFileAsync sets to the track's Url.
+                // Keyed by the result path, which ProcessXmlFileAsync sets to the track's FilePath.
                 _xmlPendingUpdates.Add(new RekordboxXmlService.UpdateEntry(result.Path, result.Outcome.Year!.Value, result.Outcome.Genre));
                 break;
         }
@@ -932,7 +932,7 @@ public sealed class AutoModeViewModel : ViewModelBase
                 // ManualYear is set before the genre string is computed from the file.
                 file.ManualYear = year;
                 var genre = _updater.ComputeGenreString(file, settings);
-                entries.Add(new RekordboxXmlService.UpdateEntry(file.Url, year, genre));
+                entries.Add(new RekordboxXmlService.UpdateEntry(file.FilePath, year, genre));
             }
             try
             {

@@ -363,7 +363,7 @@ public sealed class ManualModeViewModel : ViewModelBase
 
             // The set is built once from the loaded files, and matching ignores case, so a loaded
             // "D:\Music\a.mp3" keeps a dropped "d:\music\A.MP3" out.
-            var existing = new HashSet<string>(Files.Select(f => f.Url), StringComparer.OrdinalIgnoreCase);
+            var existing = new HashSet<string>(Files.Select(f => f.FilePath), StringComparer.OrdinalIgnoreCase);
             var newPaths = collected.Where(p => !existing.Contains(p)).ToList();
             var batch = new List<MusicFile>(ScanBatchSize);
             foreach (var path in newPaths)
@@ -724,7 +724,7 @@ public sealed class ManualModeViewModel : ViewModelBase
             var result = await _updater.UndoLastSessionAsync();
             foreach (var entry in result.RestoredEntries)
             {
-                var file = Files.FirstOrDefault(f => f.Url == entry.Path);
+                var file = Files.FirstOrDefault(f => f.FilePath == entry.Path);
                 if (file != null)
                 {
                     file.Genre = entry.OriginalGenre;
