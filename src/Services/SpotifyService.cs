@@ -229,7 +229,8 @@ public sealed class SpotifyService
     {
         try
         {
-            var basic = Encoding.UTF8.GetBytes(clientId + ":" + clientSecret);
+            var credentials = clientId + ":" + clientSecret;
+            var basic = Encoding.UTF8.GetBytes(credentials);
             using var request = new HttpRequestMessage(HttpMethod.Post, TokenUrl);
             request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(basic));
             request.Content = new StringContent("grant_type=client_credentials", Encoding.UTF8, "application/x-www-form-urlencoded");
@@ -261,7 +262,7 @@ public sealed class SpotifyService
             var token = tokenEl.GetString()!;
             var expiresInSeconds = expiresEl.GetInt32();
             _cachedToken = token;
-            _cachedTokenCredentials = clientId + ":" + clientSecret;
+            _cachedTokenCredentials = credentials;
             // Renews a minute early: expires_in 3600 keeps the token for 3540 seconds. A value
             // below 60 gives an expiry already past, so the next call fetches again.
             _tokenExpiryUtc = DateTime.UtcNow.AddSeconds(expiresInSeconds - 60);
